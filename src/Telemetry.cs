@@ -225,7 +225,7 @@ namespace IxraNo
         }
     }
 
-    public class HttpResult { public int Status; public Dictionary<string, object> Json; public string Error; public bool Retry; public string Raw; }
+    public class HttpResult { public int Status; public Dictionary<string, object> Json; public string Error; public bool Retry; public string Raw; public string Host; }
 
     /// <summary>Plugin download/installation (the manual step most people get wrong).</summary>
     public static class PluginInstaller
