@@ -109,31 +109,4 @@ namespace IxraNo
             return a == null || a is string ? new List<Dictionary<string, object>>() : a.OfType<Dictionary<string, object>>().ToList();
         }
     }
-
-    /// <summary>Start with Windows: this program with --minimized in the user's Run key.</summary>
-    public static class Autostart
-    {
-        const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run", Entry = "SL-Wide Telemetrie";
-
-        public static bool Enabled
-        {
-            get
-            {
-                try { using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RunKey)) return k != null && k.GetValue(Entry) != null; }
-                catch { return false; }
-            }
-            set
-            {
-                try
-                {
-                    using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RunKey))
-                    {
-                        if (value) k.SetValue(Entry, "\"" + System.Windows.Forms.Application.ExecutablePath + "\" --minimized");
-                        else k.DeleteValue(Entry, false);
-                    }
-                }
-                catch (Exception ex) { Log.Write("Autostart nicht geändert: " + ex.Message); }
-            }
-        }
-    }
 }

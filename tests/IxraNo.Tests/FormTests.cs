@@ -70,6 +70,7 @@ namespace IxraNo.Tests
                 Assert.Equal("Trennen", button.Text);
                 Assert.Equal(Theme.Red, Ui.Get<Label>(form, "speedLbl").ForeColor);
                 Assert.Equal(cargo, Ui.Get<Label>(form, "jobTitle").Text);
+                Assert.Equal("Konvoi aktiv – Leitung: Konvoi Leiter", Ui.Get<Label>(form, "convoyState").Text);
                 Assert.StartsWith("Zu schnell", Ui.Get<Label>(form, "assistLbl").Text);
 
                 // delivered: the tracker queues it, the queue sends it, the log shows it
@@ -78,6 +79,23 @@ namespace IxraNo.Tests
                 Assert.Null(Ui.Get<GameEventTracker>(form, "tracker").Job);
                 Assert.Equal(0, Ui.Get<PostQueue>(form, "queue").Count);
                 Assert.StartsWith("Rangliste", Ui.Get<Label>(form, "rankLbl").Text);
+            });
+        }
+
+        [Fact]
+        public void GameRows_FindTheConfiguredFolder_AndAPluginInTheWrongFolder()
+        {
+            string game = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(game, "bin", "win_x64"));
+            File.WriteAllText(Path.Combine(game, "bin", "win_x64", "eurotrucks2.exe"), string.Empty);
+            Directory.CreateDirectory(Path.Combine(game, "bin", "win_x86", "plugins"));
+            File.WriteAllText(Path.Combine(game, "bin", "win_x86", "plugins", "scs-telemetry.dll"), string.Empty);
+            WithForm(new Settings { GamePath = game, AutoUpdate = false }, form =>
+            {
+                Assert.Equal("ETS2 ist nicht gestartet", Ui.Text(Ui.Get<object>(form, "rowGame")));
+                var plugin = Ui.Get<object>(form, "rowPlugin");
+                Assert.Equal("Falscher Ordner – „Installieren“ klicken", Ui.Text(plugin));
+                Assert.Equal("Installieren", Ui.Get<Button>(plugin, "Action").Text);
             });
         }
 

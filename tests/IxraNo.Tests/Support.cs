@@ -76,7 +76,7 @@ namespace IxraNo.Tests
 
         public static T Get<T>(object o, string field)
         {
-            return (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+            return (T)o.GetType().GetField(field, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
         public static string Text(object statusRow) { return Get<Label>(statusRow, "text").Text; }
