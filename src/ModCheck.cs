@@ -24,10 +24,12 @@ namespace IxraNo
         public static List<ModResult> Check(List<Dictionary<string, object>> required, string gameDir)
         {
             var results = new List<ModResult>();
+            string folder = ModFolder;
             foreach (var m in required)
             {
                 string file = Http.Str(m, "file") ?? string.Empty, want = Http.Str(m, "version"), ws = Http.Str(m, "workshopId");
-                string path = file.Length > 0 && File.Exists(Path.Combine(ModFolder, file)) ? Path.Combine(ModFolder, file) : null;
+                string path = Path.Combine(folder, file);
+                if (file.Length == 0 || !File.Exists(path)) path = null;
                 if (path == null && !string.IsNullOrEmpty(ws) && gameDir != null)
                 {
                     // workshop items lie in steamapps\workshop\content\227300\<id>, beside steamapps\common

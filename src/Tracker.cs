@@ -47,7 +47,7 @@ namespace IxraNo
             Func<Func<TelemetrySnapshot, bool>, bool> rose = flag => flag(t) && (prev == null || !flag(prev));
 
             if (t.OnJob && Job == null && !t.JobFinished && !t.JobDelivered && !t.JobCancelled)
-                Job = new JobInfo { Cargo = t.Cargo, From = t.Source, FromCompany = t.SourceCompany, To = t.Destination, ToCompany = t.DestCompany, Income = t.JobIncome, PlannedKm = t.PlannedKm };
+                Job = JobOf(t);
             if (Job != null)
             {
                 Job.Convoy |= inConvoy;
@@ -62,7 +62,7 @@ namespace IxraNo
 
             if (rose(s => s.JobDelivered))
             {
-                JobInfo j = Job ?? new JobInfo { Cargo = t.Cargo, From = t.Source, FromCompany = t.SourceCompany, To = t.Destination, ToCompany = t.DestCompany, Income = t.JobIncome, PlannedKm = t.PlannedKm };
+                JobInfo j = Job ?? JobOf(t);
                 items.Add(Post("jobs.php", "delivered",
                     "cargo", j.Cargo, "from", j.From, "fromCompany", j.FromCompany, "to", j.To, "toCompany", j.ToCompany,
                     "income", j.Income, "revenue", t.Revenue, "km", Math.Round(t.JobDistanceKm, 1), "damage", Math.Round(t.JobDamage, 3),
@@ -71,8 +71,8 @@ namespace IxraNo
             }
             else if (rose(s => s.JobCancelled))
             {
-                items.Add(Post("jobs.php", "cancelled", "cargo", Job != null ? Job.Cargo : t.Cargo, "from", Job != null ? Job.From : t.Source,
-                    "to", Job != null ? Job.To : t.Destination, "penalty", t.CancelPenalty));
+                JobInfo j = Job ?? JobOf(t);
+                items.Add(Post("jobs.php", "cancelled", "cargo", j.Cargo, "from", j.From, "to", j.To, "penalty", t.CancelPenalty));
                 Job = null;
             }
             else if (!t.OnJob) Job = null;
@@ -85,6 +85,11 @@ namespace IxraNo
 
             prev = t;
             return items;
+        }
+
+        static JobInfo JobOf(TelemetrySnapshot t)
+        {
+            return new JobInfo { Cargo = t.Cargo, From = t.Source, FromCompany = t.SourceCompany, To = t.Destination, ToCompany = t.DestCompany, Income = t.JobIncome, PlannedKm = t.PlannedKm };
         }
 
         static PostItem Post(string endpoint, string type, params object[] pairs)
