@@ -621,7 +621,7 @@ namespace IxraNo
             {
                 banner.Visible = true;
                 // Fenster um die Höhe des Hinweises vergrößern, damit der Inhalt nicht gekürzt wird.
-                if (WindowState == FormWindowState.Normal) { MinimumSize = Size.Empty; ClientSize = new Size(ClientSize.Width, ClientSize.Height + banner.Height); MinimumSize = Size; }
+                if (WindowState == FormWindowState.Normal) { var min = MinimumSize; MinimumSize = Size.Empty; ClientSize = new Size(ClientSize.Width, ClientSize.Height + banner.Height); MinimumSize = new Size(min.Width, min.Height + banner.Height); }
             }
         }
 
@@ -630,7 +630,7 @@ namespace IxraNo
             if (banner.Visible)
             {
                 banner.Visible = false;
-                if (WindowState == FormWindowState.Normal) { MinimumSize = Size.Empty; ClientSize = new Size(ClientSize.Width, ClientSize.Height - banner.Height); MinimumSize = Size; }
+                if (WindowState == FormWindowState.Normal) { var min = MinimumSize; MinimumSize = Size.Empty; ClientSize = new Size(ClientSize.Width, ClientSize.Height - banner.Height); MinimumSize = new Size(min.Width, min.Height - banner.Height); }
             }
         }
 
@@ -1608,6 +1608,7 @@ namespace IxraNo
             dlg.Controls.AddRange(new Control[] { tb, ok, def });
             dlg.AcceptButton = ok;
             // An address that is not a well-formed absolute URI is dropped without saving.
+            using (dlg)
             if (dlg.ShowDialog(this) == DialogResult.OK && Uri.IsWellFormedUriString(tb.Text.Trim(), UriKind.Absolute))
             {
                 cfg.ServerUrl = tb.Text.Trim();
